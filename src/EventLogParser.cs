@@ -172,7 +172,7 @@ namespace com.branovik.agent.module.WinEventLogModule
 			if (naFilter.MaxReportNum <= 0)
 				throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_EVLOG_001", 2));
 
-			naFilter.IgnoreMinute = ParseInteger(parameters, "IgnoreMinutesBefore") * 60;
+			naFilter.IgnoreMinute = ParseInteger(parameters, "IgnoreMinutesBefore");
 
 			if (naFilter.IgnoreMinute <= 0)
 				throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_EVLOG_002", 2));

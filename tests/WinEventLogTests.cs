@@ -64,6 +64,16 @@ namespace WinEventLogModule.Tests
         }
 
         [Fact]
+        public void FirstScanStopsAtEntriesOlderThanIgnoreMinutesBefore()
+        {
+            Write("Aged", "Aged1", 1, EventLogEntryType.Error);
+            File.SetLastWriteTime(Path.Combine(Dir, "Aged", "1.log"), DateTime.Now.AddHours(-2));
+            Write("Aged", "Aged1", 2, EventLogEntryType.Error);
+
+            Assert.Equal("2", Assert.Single(Events(Task("Log.0.LogName=Aged", "IgnoreMinutesBefore=60")))["WEL_EVENTID"]);
+        }
+
+        [Fact]
         public void RemoteTargetIsScannedThroughTheRemoteRegistryService()
         {
             Write("Remote", "Remote1", 1, EventLogEntryType.Error);
