@@ -50,12 +50,11 @@ namespace com.branovik.agent.framework.util
         }
     }
 
-    // Stands in for service control on another machine: each machine's services are kept in memory,
-    // stopped and enabled until a call changes them.
+    // Stands in for service control on another machine: each machine's services are kept in memory, stopped
+    // until StartService; none is ever disabled, as no call disables one.
     public static class RemoteServiceUtil
     {
         private static readonly HashSet<string> s_running = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly HashSet<string> s_disabled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         private static string Key(string service, string machine)
         {
@@ -69,18 +68,15 @@ namespace com.branovik.agent.framework.util
 
         public static bool IsDisabled(string service, string machine)
         {
-            return s_disabled.Contains(Key(service, machine));
+            return false;
         }
 
         public static void EnableService(string service, string machine)
         {
-            s_disabled.Remove(Key(service, machine));
         }
 
         public static void StartService(string service, string machine, bool wait, TimeSpan timeout)
         {
-            if (IsDisabled(service, machine))
-                throw new InvalidOperationException(service + " is disabled on " + machine);
             s_running.Add(Key(service, machine));
         }
     }
