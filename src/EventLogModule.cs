@@ -259,7 +259,7 @@ namespace com.branovik.agent.module.WinEventLogModule
 					}
                 }
 
-                TimeSpan ts = new TimeSpan(1000);
+                TimeSpan ts = TimeSpan.FromMilliseconds(1000);
                 RemoteServiceUtil.StartService(serviceName, remoteMachineName, true, ts);
             }
 
