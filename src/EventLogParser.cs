@@ -91,7 +91,6 @@ namespace com.branovik.agent.module.WinEventLogModule
 
 			int iSize = ParseInteger(parameters, "Log.Size");
 
-			string[] strValues;
 			EventLogQuery naQuery;
 
 			for (int i = 0; i < iSize; i++)
