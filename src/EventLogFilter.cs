@@ -207,9 +207,9 @@ namespace com.branovik.agent.module.WinEventLogModule
 			return true;
 		}
 
-		public bool SetIdExcludeList(string strInclude)
+		public bool SetIdExcludeList(string strExclude)
 		{
-			AddSetByString(strInclude, this.m_arrExIdList, this.m_arrExRaList);
+			AddSetByString(strExclude, this.m_arrExIdList, this.m_arrExRaList);
 			return true;
 		}
 
